@@ -37,8 +37,9 @@ namespace Genesis
                 {
                     // The helper must not touch the game folder while the original launcher still
                     // runs. ArgumentException means that process id is already gone, so it is
-                    // treated as already exited.
-                    try { if (!Process.GetProcessById(waitForProcess).WaitForExit(30000)) throw new IOException("The original launcher did not close."); }
+                    // treated as already exited. HasExited is polled because Mono cannot wait on a
+                    // process that it did not start.
+                    try { Process original = Process.GetProcessById(waitForProcess); if (!SpinWait.SpinUntil(() => original.HasExited, 30000)) throw new IOException("The original launcher did not close."); }
                     catch (ArgumentException) { }
                 }
                 // The mutex name comes from a hash of the upper-cased folder path, so casing
