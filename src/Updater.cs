@@ -113,8 +113,8 @@ namespace Genesis
                 foreach (JournalEntry entry in serializer.Deserialize<List<JournalEntry>>(File.ReadAllText(journal)))
                 {
                     string target = Path.Combine(root, entry.path), backup = Path.Combine(work, "backup", entry.path);
-                    if (!entry.existed) File.Delete(target);
-                    else if (File.Exists(backup)) File.Copy(backup, target, true);
+                    if (entry.existed && File.Exists(backup)) File.Copy(backup, target, true);
+                    else if (!entry.existed && File.Exists(target)) File.Delete(target);
                 }
             if (Directory.Exists(work)) Directory.Delete(work, true);
         }
