@@ -25,7 +25,7 @@ static class UpdateServer
         while (true)
         {
             HttpListenerContext context = listener.GetContext();
-            string path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath), file = Path.Combine(folder, path.Substring(Math.Min(path.Length, 7)));
+            string path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath), file;
             byte[] body = null;
             if (path == "/release.json")
             {
@@ -38,7 +38,7 @@ static class UpdateServer
                 byte[] signature = key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 body = Encoding.UTF8.GetBytes(serializer.Serialize(new { payload = payload, signature = Convert.ToBase64String(signature) }));
             }
-            else if (path.StartsWith("/files/") && File.Exists(file)) body = File.ReadAllBytes(file);
+            else if (path.StartsWith("/files/") && File.Exists(file = Path.Combine(folder, path.Substring(7)))) body = File.ReadAllBytes(file);
             if (body == null) context.Response.StatusCode = 404;
             else context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
