@@ -42,10 +42,11 @@ namespace Genesis
                     try { Process original = Process.GetProcessById(waitForProcess); if (!SpinWait.SpinUntil(() => original.HasExited, 30000)) throw new IOException("The original launcher did not close."); }
                     catch (ArgumentException) { }
                 }
-                // The mutex name comes from a hash of the upper-cased folder path, so casing
-                // differences in the path still map to one lock. The "Local\\" prefix limits the
+                // The mutex name comes from a hash of the upper-cased folder path without a trailing
+                // backslash, which the helper's path lacks, so a normal start and the helper, and
+                // casing differences in the path, map to one lock. The "Local\\" prefix limits the
                 // lock to the current session.
-                using (Mutex singleInstance = new Mutex(false, "Local\\GenesisLauncher-" + Updater.HashText(folder.ToUpperInvariant())))
+                using (Mutex singleInstance = new Mutex(false, "Local\\GenesisLauncher-" + Updater.HashText(folder.TrimEnd('\\').ToUpperInvariant())))
                 {
                     // This waits up to five seconds so the helper can still start while the
                     // outgoing launcher is releasing its lock.
