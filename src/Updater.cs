@@ -60,6 +60,9 @@ namespace Genesis
                     Report("Verifying " + file.path, (i + 1) * 100 / release.files.Count);
                 }
             });
+            // Reports are posted to the caller's context, and the work above can finish before it is awaited;
+            // yielding there shows them before the caller's next one.
+            await Task.Yield();
             obsolete.AddRange((release.obsolete ?? new List<string>()).Where(path => File.Exists(Path.Combine(root, path))));
             NeedsSelfUpdate = changed.Any(file => string.Equals(file.path, "GenesisLauncher.exe", StringComparison.OrdinalIgnoreCase));
         }
@@ -83,7 +86,7 @@ namespace Genesis
                     done += file.size;
                 }
                 Report("Installing update", 100);
-                // Installing runs off the UI thread, so the report above is shown before the caller's next one.
+                // Installing runs off the UI thread, so the report above is shown while it runs.
                 await Task.Run(() =>
                 {
                     // The journal is written before anything is replaced, so an interrupted install can be undone.
@@ -104,6 +107,7 @@ namespace Genesis
                     }
                     Directory.Delete(work, true);
                 });
+                await Task.Yield();
             }
             catch { RollBack(); throw; }
         }
