@@ -340,7 +340,7 @@ namespace Genesis
                         // The pipe may only be answered by the game process just started. Any
                         // other connecting process id aborts the launch before anything is
                         // written.
-                        if (!GetNamedPipeClientProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out clientProcess) || (long)clientProcess != game.Id)
+                        if (!GetNamedPipeClientProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out clientProcess) || clientProcess != game.Id)
                             throw new IOException("Unexpected process connected to the launcher.");
                         byte[] secret = Encoding.ASCII.GetBytes("LAUNCH-SECRET-PLACEHOLDER");
                         await pipe.WriteAsync(secret, 0, secret.Length);
